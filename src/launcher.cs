@@ -71,6 +71,8 @@ namespace ArchlordLauncher
         {
             preferences = LauncherData.Load();
             settings = new Settings { BaseUrl = "https://203.0.113.10/Temporary_Listen_Addresses/archlord/" };
+            // An optional launcher-settings.json beside the exe replaces these settings.
+            string settingsFile = Path.Combine(Application.StartupPath, "launcher-settings.json"); if (File.Exists(settingsFile)) settings = Core.Json().Deserialize<Settings>(File.ReadAllText(settingsFile));
             origin = Core.BaseUri(settings.BaseUrl);
             string legacy = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ArchlordLauncher", "install-path.txt");
             // Folder precedence: saved preference, then the contents of the legacy path file, then
@@ -173,7 +175,7 @@ namespace ArchlordLauncher
             accounts = new ListBox { Dock = DockStyle.Fill, BackColor = panel, ForeColor = ForeColor, BorderStyle = BorderStyle.None, DrawMode = DrawMode.OwnerDrawFixed, ItemHeight = 63 };
             accounts.DrawItem += new DrawItemEventHandler(DrawAccount);
             // Slot -1 (manual) maps to combo index 0; slots 0 to 2 map to indexes 1 to 3.
-            accounts.SelectedIndexChanged += delegate { SavedAccount account = accounts.SelectedItem as SavedAccount; slots.SelectedIndex = account == null ? 0 : account.Slot + 1; selectedName.Text = account == null ? T("Choose an account", "Account wählen") : account.Name; RenderCharacterTiles(); };
+            accounts.SelectedIndexChanged += delegate { SavedAccount account = accounts.SelectedItem as SavedAccount; slots.SelectedIndex = account == null ? 0 : account.Slot + 1; selectedName.Text = account == null ? T("Choose an account", "Account wählen") : account.Name; RenderCharacterTiles(); if (account != null) LoadCharacters(account); };
             aside.Controls.Add(accounts, 0, 2);
             Button add = Button(T("+ Add account", "+ Account hinzufügen"), delegate { EditAccount(null); }); add.Dock = DockStyle.Fill; aside.Controls.Add(add, 0, 3);
             FlowLayoutPanel asideActions = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false };
