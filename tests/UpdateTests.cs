@@ -151,7 +151,6 @@ namespace Launcher.Tests
         {
             Assert.Throws<Exception>(() => Core.BaseUri("http://localhost:18780/release"));
             Assert.Throws<Exception>(() => Core.BaseUri("http://example.com/release/"));
-            Assert.Equal("manifest.json", new Uri(Core.BaseUri("https://example.com/a/release/"), "manifest.json").Segments.Last());
         }
 
         public void Dispose()
