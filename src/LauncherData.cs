@@ -16,7 +16,7 @@ namespace ArchlordLauncher
         public string Description;
         public string Password;   // only ever what LauncherData.Protect returned
         public int Slot = -1;     // -1 chooses in game, 0 to 2 pick a character slot
-        public CharacterPreview[] Characters = new CharacterPreview[0];
+        public CharacterPreview[] Characters;
         public bool CharacterDataLoaded;
     }
 
