@@ -46,6 +46,7 @@ namespace ArchlordLauncher
         private System.Windows.Forms.Timer serverTimer;
         private bool busy, ready;
         private Process game;
+        private readonly HashSet<Process> handovers = new HashSet<Process>();
         private Release release;
         private string folder;
         private FileStream installLock;
@@ -468,12 +469,12 @@ namespace ArchlordLauncher
                 // Easy Login needs OriginsEasyLogin.json from the client patch. The pipe
                 // configures the start info before the process starts.
                 if(account!=null&&!File.Exists(configPath))throw new Exception(T("Easy Login requires the new client patch. Deselect the account to log in manually.","Easy Login benötigt den neuen Client-Patch. Account abwählen, um manuell einzuloggen."));ProcessStartInfo psi = new ProcessStartInfo(Core.Target(folder, "alefclient.exe", true)) { WorkingDirectory = folder, UseShellExecute = false };if(account!=null){pipe=new LoginPipe();pipe.Configure(psi);}
-                game = Process.Start(psi); status.Text = T("Game started.", "Spiel gestartet."); if(preferences.Minimize)WindowState=FormWindowState.Minimized;
+                Process previous=game; game = Process.Start(psi); if(previous!=null&&!handovers.Contains(previous))previous.Dispose(); status.Text = T("Game started.", "Spiel gestartet."); if(preferences.Minimize)WindowState=FormWindowState.Minimized;
                 // Ownership of the pipe passes to Send here, and pipe is cleared so the catch
                 // below never disposes it. The callback stores the characters and saves them, but
                 // only refreshes the view if the form is still open and the same account is still
-                // selected.
-                if(pipe!=null){var active=pipe;pipe=null;await active.Send(game,account,characters=>{account.Characters=characters;account.CharacterDataLoaded=true;LauncherData.Save(preferences);if(!IsDisposed&&accounts.SelectedItem==account){selectedName.Text=account.Name;RenderCharacterTiles();accounts.Invalidate();}});}
+                // selected. A client replaced by a later start is disposed once its hand-over ends.
+                if(pipe!=null){var active=pipe;pipe=null;Process started=game;handovers.Add(started);try{await active.Send(started,account,characters=>{account.Characters=characters;account.CharacterDataLoaded=true;LauncherData.Save(preferences);if(!IsDisposed&&accounts.SelectedItem==account){selectedName.Text=account.Name;RenderCharacterTiles();accounts.Invalidate();}});}finally{handovers.Remove(started);if(game!=started)started.Dispose();}}
             }
             catch (Exception ex) { if(pipe!=null)pipe.Dispose(); MessageBox.Show(this, ex.Message, "Archlord Origins"); }
         }
