@@ -219,7 +219,7 @@ namespace ArchlordLauncher
             // Fresh controls show default text, so state kept in fields (page, release, ready) is
             // re-applied here.
             SwitchPage(activePage); RenderAccounts(); RenderCharacterTiles(); RenderNews(); RefreshButtons();
-            if (release != null) versions.Text = "Client 1." + release.PatchNumber + "  ·  Launcher 2.6";
+            if (release != null) versions.Text = "Client 1." + release.PatchNumber + "  ·  Launcher " + LauncherVersion;
             if (ready) { status.Text = T("Your game is up to date", "Dein Spiel ist aktuell"); transfer.Text = T("No new patches available.", "Keine neuen Patches verfügbar."); progress.Value = 100; }
         }
         private void DrawAccount(object sender, DrawItemEventArgs e)
@@ -408,7 +408,7 @@ namespace ArchlordLauncher
             if (Running())
             {
                 Release installed = Core.Installed(folder); ready = installed != null && File.Exists(Path.Combine(folder,"alefclient.exe")) && !File.Exists(Path.Combine(folder,".launcher-incomplete"));
-                if (installed != null) versions.Text = "Client 1." + installed.PatchNumber + "  ·  Launcher 2.6";
+                if (installed != null) versions.Text = "Client 1." + installed.PatchNumber + "  ·  Launcher " + LauncherVersion;
                 status.Text = T("Game running. Additional clients can be started.","Spiel läuft. Weitere Clients können gestartet werden.");transfer.Text=T("Close all clients before patching or repairing.","Vor Patch oder Reparatur alle Clients schliessen.");RefreshButtons();return;
             }
             // busy is set before the first await, so a second click or the Shown handler returns
@@ -434,7 +434,7 @@ namespace ArchlordLauncher
                 // whole update, so a second launcher on the same folder fails here and shows that
                 // error. The lock is released in the finally block.
                 if(Directory.Exists(folder)&&Directory.EnumerateFileSystemEntries(folder).Any()&&!File.Exists(Path.Combine(folder,".launcher-lock")))throw new Exception(T("Choose an empty folder or an existing launcher installation.","Leeren Ordner oder bestehende Launcher-Installation wählen."));Directory.CreateDirectory(folder);var lockPath=Path.Combine(folder,".launcher-lock");Core.NoLinks(lockPath);installLock=new FileStream(lockPath,FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);
-                status.Text = T("Checking patch version...", "Patchversion wird geprüft..."); release = await Core.Manifest(http, origin, cancellation.Token); versions.Text = "Client 1." + release.PatchNumber + "  ·  Launcher 2.6";
+                status.Text = T("Checking patch version...", "Patchversion wird geprüft..."); release = await Core.Manifest(http, origin, cancellation.Token); versions.Text = "Client 1." + release.PatchNumber + "  ·  Launcher " + LauncherVersion;
                 var files = await Task.Run(() => Core.Plan(release, folder, cancellation.Token, reporter, fullRepair));
                 // Checked again after planning, since planning can take minutes and a client may
                 // have started meanwhile.
