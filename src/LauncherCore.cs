@@ -355,11 +355,11 @@ namespace ArchlordLauncher
                 if (File.Exists(target)) File.Replace(stage, target, null); else File.Move(stage, target);
             }
             // Record the installed release, then clear the incomplete marker.
-            string marker2 = Path.Combine(root, ".launcher-installed.json");
-            NoLinks(marker2);
+            string installedRecord = Path.Combine(root, ".launcher-installed.json");
+            NoLinks(installedRecord);
             // The record is written before the marker is removed. If the run stops in between, the
             // marker remains and the next Plan runs a full check.
-            File.WriteAllText(marker2, Json().Serialize(release));
+            File.WriteAllText(installedRecord, Json().Serialize(release));
             File.Delete(marker);
             foreach (ReleaseFile file in files)
             {

@@ -162,7 +162,7 @@ namespace ArchlordLauncher
             Button register=Button(T("Create Account ↗","Account erstellen ↗"),delegate{FeatureLink(T("Account registration","Account-Erstellung"),RegisterUrl());},false); register.Width=180; heroActions.Controls.Add(register);
 
             Panel newsPanel = Panel(); mainLayout.Controls.Add(newsPanel,0,1);
-            Label nh=Label(T("News & Patch Notes","Neuigkeiten & Patch Notes"),16); nh.Dock=DockStyle.Top; newsPanel.Controls.Add(nh);
+            Label newsHeader=Label(T("News & Patch Notes","Neuigkeiten & Patch Notes"),16); newsHeader.Dock=DockStyle.Top; newsPanel.Controls.Add(newsHeader);
             news=new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.TopDown,WrapContents=false,AutoScroll=true,Padding=new Padding(0, 40, 0, 0)};
             // Docked controls are laid out in reverse z-order. Bringing the Fill panel to front
             // lets the Top header take its space first.
@@ -497,13 +497,13 @@ namespace ArchlordLauncher
                 // A resolution not in the list is added so the current value stays selectable.
                 string current=options.Width+" x "+options.Height;if(!res.Items.Contains(current))res.Items.Add(current);res.SelectedItem=current;
                 CheckBox win = new CheckBox { Text = T("Windowed mode","Fenstermodus"), Checked = options.Windowed, AutoSize=true }; CheckBox minimize=new CheckBox{Text=T("Minimize launcher after game start","Launcher nach Spielstart minimieren"),Checked=preferences.Minimize,AutoSize=true};
-                ComboBox[] quality = new ComboBox[4]; int[] current2 = {options.TexWorld, options.TexObject, options.TexCharacter, options.TexEffect};
+                ComboBox[] quality = new ComboBox[4]; int[] currentQuality = {options.TexWorld, options.TexObject, options.TexCharacter, options.TexEffect};
                 // Combo index = stored value + 1, so index 0 ("Keep current") stores -1.
-                for(int i=0;i<4;i++){quality[i]=new ComboBox{DropDownStyle=ComboBoxStyle.DropDownList};quality[i].Items.AddRange(new object[]{T("Keep current","Beibehalten"),T("High","Hoch"),T("Medium","Mittel"),T("Low","Niedrig")});quality[i].SelectedIndex=current2[i]+1;}
+                for(int i=0;i<4;i++){quality[i]=new ComboBox{DropDownStyle=ComboBoxStyle.DropDownList};quality[i].Items.AddRange(new object[]{T("Keep current","Beibehalten"),T("High","Hoch"),T("Medium","Mittel"),T("Low","Niedrig")});quality[i].SelectedIndex=currentQuality[i]+1;}
                 string[] titles={T("Launcher language","Launcher-Sprache"),T("Installation folder","Installationsordner"),T("Resolution","Auflösung"),T("World textures","Welttexturen"),T("Object textures","Objekttexturen"),T("Character textures","Charaktertexturen"),T("Effect textures","Effekttexturen")};Control[] controls={lang,path,res,quality[0],quality[1],quality[2],quality[3]};
                 for(int i=0;i<controls.Length;i++){Label l=Label(titles[i]);l.Location=new Point(20,20+i*49);form.Controls.Add(l);controls[i].SetBounds(235,18+i*49,270,28);form.Controls.Add(controls[i]);}path.Width=225;browse.Location=new Point(466,64);form.Controls.Add(browse);
                 win.Location=new Point(22,370);minimize.Location=new Point(22,405);form.Controls.Add(win);form.Controls.Add(minimize);
-                Label lang2=Label(T("Game language: English · additional languages planned.","Spielsprache: Englisch · weitere Sprachen geplant."),9,muted);lang2.Location=new Point(22,445);form.Controls.Add(lang2);
+                Label gameLanguage=Label(T("Game language: English · additional languages planned.","Spielsprache: Englisch · weitere Sprachen geplant."),9,muted);gameLanguage.Location=new Point(22,445);form.Controls.Add(gameLanguage);
                 // "1920 x 1080" splits on 'x' into "1920 " and " 1080". int.Parse accepts the
                 // surrounding spaces.
                 Button save = Button(T("Save","Speichern"), delegate { try { bool moved = folder != path.Text; if (Running()) throw new Exception(T("Close the game before changing settings.","Vor dem Ändern der Einstellungen das Spiel schliessen.")); var parts = ((string)res.SelectedItem).Split('x'); DisplayOptions value=new DisplayOptions{Width=int.Parse(parts[0]),Height=int.Parse(parts[1]),Windowed=win.Checked,TexWorld=quality[0].SelectedIndex-1,TexObject=quality[1].SelectedIndex-1,TexCharacter=quality[2].SelectedIndex-1,TexEffect=quality[3].SelectedIndex-1};value.Validate();
@@ -511,7 +511,7 @@ namespace ArchlordLauncher
                  // unchanged and the client exe exists. The exclusive .launcher-lock is held while
                  // writing so this cannot overlap an update from another launcher. Otherwise the
                  // values stay in preferences and are written after the next successful update.
-                 if(!moved&&File.Exists(Path.Combine(folder,"alefclient.exe"))){string displayLock=Path.Combine(folder,".launcher-lock");Core.NoLinks(displayLock);using(FileStream level=new FileStream(displayLock,FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None))value.Write(folder);}
+                 if(!moved&&File.Exists(Path.Combine(folder,"alefclient.exe"))){string lockPath=Path.Combine(folder,".launcher-lock");Core.NoLinks(lockPath);using(FileStream displayLock=new FileStream(lockPath,FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None))value.Write(folder);}
                     // A moved folder clears ready, so Play stays disabled until an update has run
                     // in the new folder.
                     preferences.Language=lang.SelectedIndex==1?"de":"en";preferences.Minimize=minimize.Checked;preferences.Display=value;folder=path.Text;preferences.Folder=folder;LauncherData.Save(preferences);if(moved)ready=false;form.DialogResult=DialogResult.OK; }
