@@ -138,8 +138,7 @@ namespace ArchlordLauncher
             FlowLayoutPanel nav = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false };
             gameTab = Button(T("Game", "Spiel"), delegate { SwitchPage("game"); }, false); gameTab.Width = 95; nav.Controls.Add(gameTab);
             easyTab = Button("Easy Login", delegate { SwitchPage("easy"); }, false); easyTab.Width = 120; nav.Controls.Add(easyTab);
-            // The Settings button is the third control in nav, hence index 2.
-            nav.Controls.Add(Button(T("Settings","Einstellungen"), ShowSettings, false)); ((Button)nav.Controls[2]).Width = 130;
+            Button settingsButton = Button(T("Settings","Einstellungen"), ShowSettings, false); settingsButton.Width = 130; nav.Controls.Add(settingsButton);
             top.Controls.Add(nav, 1, 0);
             server = Label(T("● Checking server...", "● Server wird geprüft..."), 10, muted); server.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             top.Controls.Add(server, 2, 0); shell.Controls.Add(top, 0, 0);
@@ -428,7 +427,7 @@ namespace ArchlordLauncher
             {
                 // Resolve the path before checking it. A drive root such as C:\ is refused; both
                 // sides are compared with the trailing backslash trimmed.
-                folder=Path.GetFullPath(folder);Core.NoLinks(folder);string full=folder.TrimEnd('\\');if(full.Equals(Path.GetPathRoot(folder).TrimEnd('\\'),StringComparison.OrdinalIgnoreCase))throw new Exception(T("Choose a separate game folder.","Eigenen Spielordner auswählen."));
+                folder=Path.GetFullPath(folder);Core.NoLinks(folder);if(folder.TrimEnd('\\').Equals(Path.GetPathRoot(folder).TrimEnd('\\'),StringComparison.OrdinalIgnoreCase))throw new Exception(T("Choose a separate game folder.","Eigenen Spielordner auswählen."));
                 // A non-empty folder is only accepted if it already holds .launcher-lock from an
                 // earlier install. The lock file is opened with FileShare.None and held for the
                 // whole update, so a second launcher on the same folder fails here and shows that
